@@ -78,8 +78,8 @@ namespace NGCheckForUpdates
         private System.Threading.Timer tm2;
 
         /// <summary>
-        /// Raised once per check result that reaches the end of OnAutoUpdateCheckCompleteEvent
-        /// handling, carrying counts, size and curState.
+        /// Raised once per check result that OnAutoUpdateCompleteEvent handles, carrying counts,
+        /// size and curState.
         /// </summary>
         public event AutoUpdateCheckCompleteEventHandler AutoUpdateCheckCompleteEvent;
         /// <summary>
@@ -325,9 +325,7 @@ namespace NGCheckForUpdates
             set
             {
                 this.appUpdateFound = value;
-                // The check handler writes the backing field directly, so finding an application
-                // update raises no PropertyChanged through this setter.
-                this.NotifyPropertyChanges("appUpdateFound");
+                this.NotifyPropertyChanges("AppUpdateFound");
             }
         }
 
@@ -377,9 +375,7 @@ namespace NGCheckForUpdates
                 this.CheckForUpdatesCanceled = false;
                 this.ErrorOccured = false;
                 this.AppDownloadErrorOccured = false;
-                // Uses the field rather than AppUpdateFound, so this reset raises no
-                // PropertyChanged.
-                this.appUpdateFound = false;
+                this.AppUpdateFound = false;
                 // Stays Idle unless the completion handler later assigns a result.
                 this.curState = GlobalEnumerations.AutoUpdateState.CheckForAutoUpdatesIdle;
                 this.autoUpdateCompleteEventHandler = new EventHandler<NGApplicationManager.CheckForUpdatesCompleteEventArgs>(OnAutoUpdateCompleteEvent);
@@ -634,18 +630,15 @@ namespace NGCheckForUpdates
             // A success status counts only when no error was recorded earlier in this run.
             if (e.Status == GlobalEnumerations.CheckForUpdatesReturnCodes.CheckForUpdatesNoError && !this.ErrorOccured)
             {
-                // Model and model-firmware checks look at plug-ins only, and return early with
+                // Model and model-firmware checks look at plug-ins only, and give
                 // NoNewPluginsFound when none come back.
-                if (this.UpdateInfo.UpdateType == GlobalEnumerations.CheckForUpdatesType.CheckForUpdatesModelFirmware || this.UpdateInfo.UpdateType == GlobalEnumerations.CheckForUpdatesType.CheckForUpdatesModel)
+                if ((this.UpdateInfo.UpdateType == GlobalEnumerations.CheckForUpdatesType.CheckForUpdatesModelFirmware || this.UpdateInfo.UpdateType == GlobalEnumerations.CheckForUpdatesType.CheckForUpdatesModel)
+                    && e.PluginUpdates.Count == 0 && e.NewPlugins.Count == 0)
                 {
-                    if (e.PluginUpdates.Count == 0 && e.NewPlugins.Count == 0)
-                    {
-                        this.curState = GlobalEnumerations.AutoUpdateState.NoNewPluginsFound;
-                        return;
-                    }
+                    this.curState = GlobalEnumerations.AutoUpdateState.NoNewPluginsFound;
                 }
                 // Nothing of any kind found gives NoUpdatesFound.
-                if (e.PluginUpdates.Count == 0 && e.NewPlugins.Count == 0 && e.ApplicationUpdates.Count == 0)
+                else if (e.PluginUpdates.Count == 0 && e.NewPlugins.Count == 0 && e.ApplicationUpdates.Count == 0)
                 {
                     this.curState = GlobalEnumerations.AutoUpdateState.NoUpdatesFound;
                 }
@@ -659,7 +652,7 @@ namespace NGCheckForUpdates
                     if (this.webUpdates.ApplicationUpdates.Count > 0)
                     {
                         this.restartRequired = true;
-                        this.appUpdateFound = true;
+                        this.AppUpdateFound = true;
                     }
                     else
                     {
@@ -751,7 +744,7 @@ namespace NGCheckForUpdates
                 }
 
             }
-            // Built on every path that reaches this point, including errors; counts and size keep
+            // Built on every path, including errors; counts and size keep
             // their last assigned values.
             NGSolutionGlobals.AutoUpdateCheckEventArgs args = new NGSolutionGlobals.AutoUpdateCheckEventArgs();
             args.NewPluginCount = this.NewPluginCount;
