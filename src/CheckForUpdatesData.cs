@@ -857,6 +857,7 @@ namespace NGCheckForUpdates
         {
             CurrentState = ChekcForUpdatesFlowState.InstallingAppUpdates;
             ApplicationManager appMan = ApplicationManager.GetManager();
+            webUpdates.CurrentType = GlobalEnumerations.WebUpdateFileTypes.UpdateApp;
             NGEvents.GetManager().InstallUpdateEvent += chkUpdateInstallEventHandler;
             NGEvents.GetManager().InstallUpdatesProgressEvent += chkUpdateInstallProgressEventHandler;        
             
