@@ -352,8 +352,8 @@ namespace NGCheckForUpdates
             }
         }
         /// <summary>
-        /// Only the first call since the last start acts: it removes all three handlers and asks
-        /// the manager to cancel, without setting either wait handle.
+        /// Only the first call since the last start acts: it removes all three handlers, asks the
+        /// manager to cancel and releases a running download's wait, which then reports curState.
         /// </summary>
         public void CancelCheckForUpdates()
         {
@@ -361,6 +361,10 @@ namespace NGCheckForUpdates
             {
                 this.CheckForUpdatesCanceled = true;
                 this.DetachListners();
+                if (this.autoDownloadCompleteEvent != null)
+                {
+                    this.autoDownloadCompleteEvent.Set();
+                }
             }
         }
         /// <summary>
@@ -530,7 +534,8 @@ namespace NGCheckForUpdates
                 // unchanged through AutoUpdateCompleteEvent.
                 if (this.curState == GlobalEnumerations.AutoUpdateState.UpdatesAvailable)
                 {
-
+                    // A cancel since the check may have set the handle; this download waits anew.
+                    this.autoDownloadCompleteEvent.Reset();
                     // Subscribed before downloads start so the first status and progress reports
                     // reach this object.
                     NGApplicationManager.NGEvents.GetManager().WebDownloadEvent += this.autoUpdateWebDownloadEventHandler;
@@ -720,7 +725,7 @@ namespace NGCheckForUpdates
             {
                 this.ErrorOccured = true;
                 NGApplicationManager.NGEvents.GetManager().CheckForUpdateCompleteEvent -= this.autoUpdateCompleteEventHandler;
-                this.curState = GlobalEnumerations.AutoUpdateState.DiskSpaceNotAvailble;
+                this.curState = GlobalEnumerations.AutoUpdateState.ConnectionError;
             }
             else if (e.Status == GlobalEnumerations.CheckForUpdatesReturnCodes.CheckForConnectionTimedOut)
             {

@@ -748,7 +748,7 @@ namespace NGCheckForUpdates
             {
                 ErrorOccured = true;
                 NGEvents.GetManager().CheckForUpdateCompleteEvent -= chkUpdateCompleteEventHandler;
-                SetScreenState(GlobalEnumerations.CheckForUpdatesScreenState.ScannerNetworkNotEnoughSpace);
+                SetScreenState(GlobalEnumerations.CheckForUpdatesScreenState.ScannerNetworkNotFound);
             }
             else if (e.Status == GlobalEnumerations.CheckForUpdatesReturnCodes.WebServiceError)
             {
@@ -1131,6 +1131,7 @@ namespace NGCheckForUpdates
             
             if (pendingPlugins.Count > 0)
             {                
+                CurrentState = ChekcForUpdatesFlowState.InstallingPlugInUpdates;
                 appMan.InstallPlugInsAsync(pendingPlugins);
             }
             else

@@ -138,9 +138,12 @@ namespace NGCheckForUpdates.Tests
         }
 
         [Fact]
-        public void ClosedPortGivesConnectionError()
+        public void UnreadableListOrClosedPortGivesConnectionError()
         {
-            new Catalogue();
+            Catalogue catalogue = new Catalogue();
+            File.WriteAllText(Path.Combine(catalogue.Service, "updates.xml"), "not a list");
+            Assert.Equal(GlobalEnumerations.AutoUpdateState.ConnectionError, Check(new CheckForUpdatesInfo()).UpdateState);
+
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
