@@ -106,7 +106,7 @@ namespace NGCheckForUpdates
         /// <summary>
         /// Flow state for download.
         /// </summary>
-        private enum ChekcForUpdatesFlowState
+        private enum CheckForUpdatesFlowState
         {
             /// <summary>
             /// Idle state.
@@ -143,7 +143,7 @@ namespace NGCheckForUpdates
         /// Only DownloadingAppUpdates and DownloadingPlugInUpdates are assigned here; the download
         /// error handler reads it to tell an application failure from a plug-in failure.
         /// </summary>
-        private ChekcForUpdatesFlowState CurrentState;
+        private CheckForUpdatesFlowState CurrentState;
 
         /// <summary>
         /// Created unsignaled at each check; set at the end of the check completion handler.
@@ -558,7 +558,7 @@ namespace NGCheckForUpdates
                         // With no application updates the plug-in phase starts at once.
                         if (this.webUpdates.ApplicationUpdates.Count > 0)
                         {
-                            this.CurrentState = ChekcForUpdatesFlowState.DownloadingAppUpdates;
+                            this.CurrentState = CheckForUpdatesFlowState.DownloadingAppUpdates;
                             manager.DownloadAppUpdatesAsync(this.webUpdates.ApplicationUpdates);
                         }
                         else
@@ -793,7 +793,7 @@ namespace NGCheckForUpdates
                     list.AddRange(this.webUpdates.PluginUpdates);
                     if (list.Count > 0)
                     {
-                        this.CurrentState = ChekcForUpdatesFlowState.DownloadingPlugInUpdates;
+                        this.CurrentState = CheckForUpdatesFlowState.DownloadingPlugInUpdates;
                         manager.DownloadPlugInsAsync(list);
                     }
                     else
@@ -856,7 +856,7 @@ namespace NGCheckForUpdates
             {
                 // A failed application download is recorded and plug-ins are still downloaded, so
                 // the run can end as UpdatesInstallable with AppDownloadErrorOccured true.
-                if (this.CurrentState == ChekcForUpdatesFlowState.DownloadingAppUpdates)
+                if (this.CurrentState == CheckForUpdatesFlowState.DownloadingAppUpdates)
                 {
                     this.UtilityPercentageCompleteStatus = "Utility update download error";
                     System.Threading.Thread.Sleep(3000);
@@ -957,7 +957,7 @@ namespace NGCheckForUpdates
             list.AddRange(this.webUpdates.PluginUpdates);
             if (list.Count > 0)
             {
-                this.CurrentState = ChekcForUpdatesFlowState.DownloadingPlugInUpdates;
+                this.CurrentState = CheckForUpdatesFlowState.DownloadingPlugInUpdates;
                 manager.DownloadPlugInsAsync(list);
             }
             else

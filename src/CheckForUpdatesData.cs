@@ -342,7 +342,7 @@ namespace NGCheckForUpdates
 
         #endregion
         WebUpdates webUpdates = new WebUpdates();
-        private enum ChekcForUpdatesFlowState
+        private enum CheckForUpdatesFlowState
         {
             Idle = 0,
             DownloadingAppUpdates,
@@ -353,7 +353,7 @@ namespace NGCheckForUpdates
         }
 
         private long pendingPlugInDownloadSize;
-        private ChekcForUpdatesFlowState CurrentState;
+        private CheckForUpdatesFlowState CurrentState;
         private EventHandler<CheckForUpdatesCompleteEventArgs> chkUpdateCompleteEventHandler;
         private EventHandler<WebDownloadStatusEventArgs> chkUpdateWebDownloadEventHandler;
         private EventHandler<WebDownloadProgressEventArgs> chkUpdateWebDownloadProgressEventHandler;
@@ -365,7 +365,7 @@ namespace NGCheckForUpdates
             UpdateInfo = updateInfo;
             if (_UpdateInfo != null && _UpdateInfo.AutoInstallMode == CheckForUpdatesInfo.CheckForUpdatesMode.DownloadAndInstall)
             {
-                CurrentState = ChekcForUpdatesFlowState.Idle;
+                CurrentState = CheckForUpdatesFlowState.Idle;
                 SetScreenState(GlobalEnumerations.CheckForUpdatesScreenState.Installing);
 
                 chkUpdateInstallEventHandler = new EventHandler<InstallUpdateEventArgs>(OnInstallUpdateEvent);
@@ -378,7 +378,7 @@ namespace NGCheckForUpdates
             }
             else if (_UpdateInfo != null && _UpdateInfo.AutoInstallMode == CheckForUpdatesInfo.CheckForUpdatesMode.Download)
             {
-                CurrentState = ChekcForUpdatesFlowState.Idle;
+                CurrentState = CheckForUpdatesFlowState.Idle;
                 chkUpdateWebDownloadEventHandler = new EventHandler<WebDownloadStatusEventArgs>(OnWebDownloadEvent);
                 chkUpdateWebDownloadProgressEventHandler = new EventHandler<WebDownloadProgressEventArgs>(OnWebDownloadProgressEvent);
                 chkUpdateInstallEventHandler = new EventHandler<InstallUpdateEventArgs>(OnInstallUpdateEvent);
@@ -393,7 +393,7 @@ namespace NGCheckForUpdates
             }
             else
             {
-                CurrentState = ChekcForUpdatesFlowState.Idle;
+                CurrentState = CheckForUpdatesFlowState.Idle;
                 SetScreenState(GlobalEnumerations.CheckForUpdatesScreenState.Intro);
                 chkUpdateCompleteEventHandler = new EventHandler<CheckForUpdatesCompleteEventArgs>(OnCheckForUpdateCompleteEvent);
                 chkUpdateWebDownloadEventHandler = new EventHandler<WebDownloadStatusEventArgs>(OnWebDownloadEvent);
@@ -783,7 +783,7 @@ namespace NGCheckForUpdates
             
             if (pendingPlugins.Count > 0)
             {
-                CurrentState = ChekcForUpdatesFlowState.DownloadingPlugInUpdates;
+                CurrentState = CheckForUpdatesFlowState.DownloadingPlugInUpdates;
                 appMan.DownloadPlugInsAsync(pendingPlugins);
             }            
             else
@@ -812,7 +812,7 @@ namespace NGCheckForUpdates
 
                     if (webUpdates.ApplicationUpdates.Count > 0)
                     {
-                        CurrentState = ChekcForUpdatesFlowState.DownloadingAppUpdates;
+                        CurrentState = CheckForUpdatesFlowState.DownloadingAppUpdates;
                         appMan.DownloadAppUpdatesAsync(webUpdates.ApplicationUpdates);
                     }
                     else
@@ -855,7 +855,7 @@ namespace NGCheckForUpdates
         }
         public void InstallAppUpdates()
         {
-            CurrentState = ChekcForUpdatesFlowState.InstallingAppUpdates;
+            CurrentState = CheckForUpdatesFlowState.InstallingAppUpdates;
             ApplicationManager appMan = ApplicationManager.GetManager();
             webUpdates.CurrentType = GlobalEnumerations.WebUpdateFileTypes.UpdateApp;
             NGEvents.GetManager().InstallUpdateEvent += chkUpdateInstallEventHandler;
@@ -868,7 +868,7 @@ namespace NGCheckForUpdates
 
         public void InstallPlugInUpdates()
         {
-            CurrentState = ChekcForUpdatesFlowState.InstallingPlugInUpdates;
+            CurrentState = CheckForUpdatesFlowState.InstallingPlugInUpdates;
             ApplicationManager appMan = ApplicationManager.GetManager();
             NGEvents.GetManager().InstallUpdateEvent += chkUpdateInstallEventHandler;
             NGEvents.GetManager().InstallUpdatesProgressEvent += chkUpdateInstallProgressEventHandler;                      
@@ -910,7 +910,7 @@ namespace NGCheckForUpdates
 
                     if (pendingPlugins.Count > 0)
                     {
-                        CurrentState = ChekcForUpdatesFlowState.DownloadingPlugInUpdates;
+                        CurrentState = CheckForUpdatesFlowState.DownloadingPlugInUpdates;
                         appMan.DownloadPlugInsAsync(pendingPlugins);
                     }
                     else
@@ -1007,7 +1007,7 @@ namespace NGCheckForUpdates
             }
             else if (e.State == GlobalEnumerations.WebDownloadStates.error)
             {
-                if (CurrentState == ChekcForUpdatesFlowState.DownloadingAppUpdates)
+                if (CurrentState == CheckForUpdatesFlowState.DownloadingAppUpdates)
                 {
                     UtilityPercentageCompleteStatus = "Utility update download error";
                     System.Threading.Thread.Sleep(3000);
@@ -1131,13 +1131,13 @@ namespace NGCheckForUpdates
             
             if (pendingPlugins.Count > 0)
             {                
-                CurrentState = ChekcForUpdatesFlowState.InstallingPlugInUpdates;
+                CurrentState = CheckForUpdatesFlowState.InstallingPlugInUpdates;
                 appMan.InstallPlugInsAsync(pendingPlugins);
             }
             else
             {                
                 SetScreenState(GlobalEnumerations.CheckForUpdatesScreenState.Install_InstallComplete);
-                CurrentState = ChekcForUpdatesFlowState.Complete;
+                CurrentState = CheckForUpdatesFlowState.Complete;
             }
         }
         private void OnInstallUpdateEvent(object sender, InstallUpdateEventArgs e)
@@ -1153,7 +1153,7 @@ namespace NGCheckForUpdates
                     System.Threading.Thread.Sleep(10);                                        
                     NGEvents.GetManager().InstallUpdateEvent -= chkUpdateInstallEventHandler;
                     NGEvents.GetManager().InstallUpdatesProgressEvent -= chkUpdateInstallProgressEventHandler;
-                    CurrentState = ChekcForUpdatesFlowState.Complete;                    
+                    CurrentState = CheckForUpdatesFlowState.Complete;                    
                 }
                 if (e.InstallType == GlobalEnumerations.WebUpdateFileTypes.UpdateApp)
                 {
@@ -1165,7 +1165,7 @@ namespace NGCheckForUpdates
             }
             else if (e.State == GlobalEnumerations.InstallStates.Error)
             {                                
-                if (CurrentState == ChekcForUpdatesFlowState.InstallingAppUpdates)
+                if (CurrentState == CheckForUpdatesFlowState.InstallingAppUpdates)
                 {
                     InstallUtilityPercentageCompleteStatus = "Utility update install error";
                     System.Threading.Thread.Sleep(3000);
