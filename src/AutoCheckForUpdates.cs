@@ -548,7 +548,7 @@ namespace NGCheckForUpdates
                         this.UtilityPercentageComplete = 0;
                         // The plug-in line first shows the total pending size computed by the
                         // check.
-                        this.PlugInPercentageCompleteProgMsg = NGCheckForUpdates.CheckForUpdatesData.GetDownloadSize(pendingPlugInDownloadSize); ;
+                        this.PlugInPercentageCompleteProgMsg = NGCheckForUpdates.CheckForUpdatesData.GetDownloadSize(pendingPlugInDownloadSize);
                         this.UtilityPercentageCompleteProgMsg = "";
                         // CurrentType tells the progress and status handlers which bar a report
                         // belongs to.
@@ -571,7 +571,7 @@ namespace NGCheckForUpdates
                     {
                         this.PlugInPercentageComplete = 0;
                         this.UtilityPercentageComplete = 0;
-                        this.PlugInPercentageCompleteProgMsg = NGCheckForUpdates.CheckForUpdatesData.GetDownloadSize(pendingPlugInDownloadSize);; ;
+                        this.PlugInPercentageCompleteProgMsg = NGCheckForUpdates.CheckForUpdatesData.GetDownloadSize(pendingPlugInDownloadSize);
                         this.UtilityPercentageCompleteProgMsg = "";
                         // Set here as well so progress reports are shown against the plug-in bar.
                         this.webUpdates.CurrentType = GlobalEnumerations.WebUpdateFileTypes.ScannerPlugInPackageFile;
@@ -890,9 +890,9 @@ namespace NGCheckForUpdates
         /// </summary>
         private void OnAutoWebDownloadProgressEvent(object sender, NGApplicationManager.WebDownloadProgressEventArgs e)
         {
-            int minutes = ((int)e.SecondsRemaining) / 60;
-            int seconds = ((int)e.SecondsRemaining) % 60;
-            string remaining = ((minutes.ToString("D2") + ":") + seconds.ToString("D2")) + " min. remaining";
+            int minutes = (int)e.SecondsRemaining / 60;
+            int seconds = (int)e.SecondsRemaining % 60;
+            string remaining = minutes.ToString("D2") + ":" + seconds.ToString("D2") + " min. remaining";
 
             string msg = NGCheckForUpdates.CheckForUpdatesData.GetDownloadSize(e.DownloadedSize) + " of " + NGCheckForUpdates.CheckForUpdatesData.GetDownloadSize(e.TotalSize) + " // " + remaining;
 
