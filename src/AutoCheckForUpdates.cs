@@ -458,11 +458,11 @@ namespace NGCheckForUpdates
                         // expected on this path.
                         NGApplicationManager.NGEvents.GetManager().CheckForUpdateCompleteEvent -= this.autoUpdateCompleteEventHandler;
                         this.curState = GlobalEnumerations.AutoUpdateState.CheckForUpdatesError;
-                        NGSolutionGlobals.AutoUpdateCompleteEventArgs args1 = new NGSolutionGlobals.AutoUpdateCompleteEventArgs();
-                        args1.UpdateState = this.curState;
+                        NGSolutionGlobals.AutoUpdateCompleteEventArgs args = new NGSolutionGlobals.AutoUpdateCompleteEventArgs();
+                        args.UpdateState = this.curState;
                         if (this.AutoUpdateCompleteEvent != null)
                         {
-                            this.AutoUpdateCompleteEvent(null, args1);
+                            this.AutoUpdateCompleteEvent(null, args);
                         }
                         return;
                     }
@@ -480,11 +480,11 @@ namespace NGCheckForUpdates
                     // check-complete event, and no download follows.
                     this.curState = GlobalEnumerations.AutoUpdateState.CheckForUpdatesTimedOut;
                     NGApplicationManager.NGEvents.GetManager().CheckForUpdateCompleteEvent -= this.autoUpdateCompleteEventHandler;
-                    NGSolutionGlobals.AutoUpdateCompleteEventArgs args2 = new NGSolutionGlobals.AutoUpdateCompleteEventArgs();
-                    args2.UpdateState = this.curState;
+                    NGSolutionGlobals.AutoUpdateCompleteEventArgs args = new NGSolutionGlobals.AutoUpdateCompleteEventArgs();
+                    args.UpdateState = this.curState;
                     if (this.AutoUpdateCompleteEvent != null)
                     {
-                        this.AutoUpdateCompleteEvent(null, args2);
+                        this.AutoUpdateCompleteEvent(null, args);
                     }
                     return;
                 }
@@ -600,11 +600,11 @@ namespace NGCheckForUpdates
                         // reporting curState, which is UpdatesInstallable or UpdatesDownloadError.
                         this.UpdateInfo.AutoDownloadWebUpdates = this.webUpdates;
                         this.UpdateInfo.AutoDownloadPendingPluginUpdates = this.PendingPluginUpdates;
-                        NGSolutionGlobals.AutoUpdateCompleteEventArgs args1 = new NGSolutionGlobals.AutoUpdateCompleteEventArgs();
-                        args1.UpdateState = this.curState;
+                        NGSolutionGlobals.AutoUpdateCompleteEventArgs args = new NGSolutionGlobals.AutoUpdateCompleteEventArgs();
+                        args.UpdateState = this.curState;
                         if (this.AutoUpdateCompleteEvent != null)
                         {
-                            this.AutoUpdateCompleteEvent(null, args1);
+                            this.AutoUpdateCompleteEvent(null, args);
                         }
                     }
 
@@ -613,12 +613,12 @@ namespace NGCheckForUpdates
                 }
                 else
                 {
-                    NGSolutionGlobals.AutoUpdateCompleteEventArgs args2 = new NGSolutionGlobals.AutoUpdateCompleteEventArgs();
-                    args2.UpdateState = this.curState;
+                    NGSolutionGlobals.AutoUpdateCompleteEventArgs args = new NGSolutionGlobals.AutoUpdateCompleteEventArgs();
+                    args.UpdateState = this.curState;
 
                     if (this.AutoUpdateCompleteEvent != null)
                     {
-                        this.AutoUpdateCompleteEvent(null, args2);
+                        this.AutoUpdateCompleteEvent(null, args);
                     }
                 }
             }
@@ -788,13 +788,13 @@ namespace NGCheckForUpdates
                     this.UtilityPercentageCompleteStatus = "Utility update download complete";
                     this.UtilityPercentageCompleteProgMsg = "";
                     this.webUpdates.CurrentType = GlobalEnumerations.WebUpdateFileTypes.ScannerPlugInPackageFile;
-                    List<ScannerPlugInVersion> list = new List<ScannerPlugInVersion>();
-                    list.AddRange(this.webUpdates.NewPlugins);
-                    list.AddRange(this.webUpdates.PluginUpdates);
-                    if (list.Count > 0)
+                    List<ScannerPlugInVersion> pendingPlugins = new List<ScannerPlugInVersion>();
+                    pendingPlugins.AddRange(this.webUpdates.NewPlugins);
+                    pendingPlugins.AddRange(this.webUpdates.PluginUpdates);
+                    if (pendingPlugins.Count > 0)
                     {
                         this.CurrentState = CheckForUpdatesFlowState.DownloadingPlugInUpdates;
-                        manager.DownloadPlugInsAsync(list);
+                        manager.DownloadPlugInsAsync(pendingPlugins);
                     }
                     else
                     {
@@ -822,19 +822,19 @@ namespace NGCheckForUpdates
                         {
                             System.Threading.Thread.Sleep(3000);
                             this.curState = GlobalEnumerations.AutoUpdateState.UpdatesInstallable;
-                            List<ScannerPlugInVersion> list3 = new List<ScannerPlugInVersion>();
-                            list3.AddRange(this.webUpdates.NewPlugins);
-                            list3.AddRange(this.webUpdates.PluginUpdates);
-                            this.PendingPluginUpdates = list3;
+                            List<ScannerPlugInVersion> pendingPlugins = new List<ScannerPlugInVersion>();
+                            pendingPlugins.AddRange(this.webUpdates.NewPlugins);
+                            pendingPlugins.AddRange(this.webUpdates.PluginUpdates);
+                            this.PendingPluginUpdates = pendingPlugins;
                             this.autoDownloadCompleteEvent.Set();
                         }
                         else
                         {
                             this.webUpdates.CurrentType = GlobalEnumerations.WebUpdateFileTypes.ScannerPlugInPackageFile;
-                            List<ScannerPlugInVersion> list1 = new List<ScannerPlugInVersion>();
-                            list1.AddRange(this.webUpdates.NewPlugins);
-                            list1.AddRange(this.webUpdates.PluginUpdates);
-                            this.PendingPluginUpdates = list1;
+                            List<ScannerPlugInVersion> pendingPlugins = new List<ScannerPlugInVersion>();
+                            pendingPlugins.AddRange(this.webUpdates.NewPlugins);
+                            pendingPlugins.AddRange(this.webUpdates.PluginUpdates);
+                            this.PendingPluginUpdates = pendingPlugins;
                             this.curState = GlobalEnumerations.AutoUpdateState.UpdatesInstallable;
                             this.autoDownloadCompleteEvent.Set();
                         }
@@ -842,10 +842,10 @@ namespace NGCheckForUpdates
                     else
                     {
                         this.webUpdates.CurrentType = GlobalEnumerations.WebUpdateFileTypes.ScannerPlugInPackageFile;
-                        List<ScannerPlugInVersion> list2 = new List<ScannerPlugInVersion>();
-                        list2.AddRange(this.webUpdates.NewPlugins);
-                        list2.AddRange(this.webUpdates.PluginUpdates);
-                        this.PendingPluginUpdates = list2;
+                        List<ScannerPlugInVersion> pendingPlugins = new List<ScannerPlugInVersion>();
+                        pendingPlugins.AddRange(this.webUpdates.NewPlugins);
+                        pendingPlugins.AddRange(this.webUpdates.PluginUpdates);
+                        this.PendingPluginUpdates = pendingPlugins;
 
                         this.curState = GlobalEnumerations.AutoUpdateState.UpdatesInstallable;
                         this.autoDownloadCompleteEvent.Set();
@@ -952,13 +952,13 @@ namespace NGCheckForUpdates
 
             #region Scanner Plug-in Updates
             // New plug-ins come before updated ones, the same order used for PendingPluginUpdates.
-            List<ScannerPlugInVersion> list = new List<ScannerPlugInVersion>();
-            list.AddRange(this.webUpdates.NewPlugins);
-            list.AddRange(this.webUpdates.PluginUpdates);
-            if (list.Count > 0)
+            List<ScannerPlugInVersion> pendingPlugins = new List<ScannerPlugInVersion>();
+            pendingPlugins.AddRange(this.webUpdates.NewPlugins);
+            pendingPlugins.AddRange(this.webUpdates.PluginUpdates);
+            if (pendingPlugins.Count > 0)
             {
                 this.CurrentState = CheckForUpdatesFlowState.DownloadingPlugInUpdates;
-                manager.DownloadPlugInsAsync(list);
+                manager.DownloadPlugInsAsync(pendingPlugins);
             }
             else
             {
