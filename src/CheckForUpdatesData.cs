@@ -374,7 +374,7 @@ namespace NGCheckForUpdates
                 PendingPluginUpdates = UpdateInfo.AutoDownloadPendingPluginUpdates;
                 webUpdates = UpdateInfo.AutoDownloadWebUpdates;
                 InitAutoDownload();                
-                tm = new Timer(new TimerCallback(AutoInstallUpdates), null, 500, -1);                
+                tm = new Timer(new TimerCallback(AutoInstallUpdates), null, 500, Timeout.Infinite);                
             }
             else if (_UpdateInfo != null && _UpdateInfo.AutoInstallMode == CheckForUpdatesInfo.CheckForUpdatesMode.Download)
             {
@@ -420,7 +420,7 @@ namespace NGCheckForUpdates
                 webUpdates = new WebUpdates();
                 SetScreenState(GlobalEnumerations.CheckForUpdatesScreenState.Searching);
                 System.Threading.Thread.Sleep(10);
-                tm = new System.Threading.Timer(new TimerCallback(StartCheckForUpdates), null, 10, -1);
+                tm = new System.Threading.Timer(new TimerCallback(StartCheckForUpdates), null, 10, Timeout.Infinite);
             }
             catch (Exception ex)
             {
