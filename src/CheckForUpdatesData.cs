@@ -474,9 +474,7 @@ namespace NGCheckForUpdates
                         case GlobalEnumerations.CheckForUpdatesType.PlugInUpdatesForScnFirmware:
                             UtilityUpdateFound = Visibility.Hidden;
                             UtilityProgressDisp = Visibility.Hidden;
-                            string model1 = "*";
-                            string fw1 = UpdateInfo.Firmware;
-                            appMan.CheckPlugInsUpdatesForScnFirmwareAsync(model1, fw1);
+                            appMan.CheckPlugInsUpdatesForScnFirmwareAsync("*", UpdateInfo.Firmware);
                             break;
                         default:
                             break;
